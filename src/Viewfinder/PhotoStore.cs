@@ -1,0 +1,137 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using MelonLoader;
+using MelonLoader.Utils;
+using Il2CppSLZ.Marrow.Warehouse;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Viewfinder;
+
+/// <summary>
+/// Owns the photo directory. Loads rebuild a Photo on the Unity thread.
+/// </summary>
+internal static class PhotoStore
+{
+    public static string DirectoryPath =>
+        Path.Combine(MelonEnvironment.UserDataDirectory, "Viewfinder", "Photos");
+
+    internal sealed record Entry(string Path, string Name);
+
+    /// <summary>Reads just the name field of each file, skipping unreadable ones.</summary>
+    public static List<Entry> List(int offset = 0, int count = 20)
+    {
+        Directory.CreateDirectory(DirectoryPath);
+        var entries = new List<Entry>();
+        foreach (var path in Directory
+            .EnumerateFiles(DirectoryPath, "*.vfphoto")
+            .OrderByDescending(File.GetLastWriteTimeUtc)
+            .Skip(offset)
+            .Take(count))
+        {
+            try { entries.Add(new Entry(path, PhotoArchive.ReadName(path))); }
+            catch (Exception ex) { MelonLogger.Warning("[Viewfinder] Saved photo skipped: " + ex.Message); }
+        }
+        return entries;
+    }
+
+    public static void Delete(Entry entry) => File.Delete(entry.Path);
+
+    /// <summary>
+    /// Reads the file and removes duplicate ground triangles on a background thread, then
+    /// recreates Unity textures, meshes, bodies and surface materials on Unity.
+    /// </summary>
+    public static IEnumerator Load(Entry entry, Action<Photo?> completed)
+    {
+        using (var cancel = new CancellationTokenSource())
+        {
+            int removed = 0;
+            var work = Task.Run(() =>
+            {
+                var data = PhotoArchive.Read(entry.Path, cancel.Token);
+                removed = PhotoSurfaces.RemoveDuplicates(data);
+                return data;
+            });
+            Photo? result = null;
+            try
+            {
+                while (!work.IsCompleted) yield return null;
+                var data = work.GetAwaiter().GetResult();
+                if (removed != 0) MelonLogger.Msg($"[Viewfinder] Removed {removed} overlapping ground triangles.");
+                result = new Photo(TextureCopy.Load(data.Image),
+                    new Quaternion(data.Tilt.X, data.Tilt.Y, data.Tilt.Z, data.Tilt.W), data.Anchor);
+                var textures = new List<Texture2D>();
+                foreach (var png in data.Textures)
+                {
+                    var texture = TextureCopy.Load(png);
+                    result.Own(texture);
+                    textures.Add(texture);
+                    yield return null;
+                }
+                foreach (var body in data.Bodies)
+                    result.Bodies.Add(body.Key, new Photo.Body(
+                        new Vector3(body.Value.Center.X, body.Value.Center.Y, body.Value.Center.Z),
+                        body.Value.Mass, body.Value.Drag, body.Value.AngularDrag));
+                var ghost = Photo.Ghost();
+                result.Own(ghost);
+                foreach (var saved in data.Parts)
+                {
+                    var mesh = new Mesh { name = "Viewfinder.SavedSurface", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+                    result.Own(mesh);
+                    mesh.vertices = saved.Vertices.Select(v => new Vector3(v.Position.X, v.Position.Y, v.Position.Z)).ToArray();
+                    mesh.normals = saved.Vertices.Select(v => new Vector3(v.Normal.X, v.Normal.Y, v.Normal.Z)).ToArray();
+                    mesh.uv = saved.Vertices.Select(v => new Vector2(v.UV.X, v.UV.Y)).ToArray();
+                    mesh.uv2 = saved.Vertices.Select(v => new Vector2(v.LightUV.X, v.LightUV.Y)).ToArray();
+                    mesh.colors = saved.Vertices.Select(v => new Color(v.Color.X, v.Color.Y, v.Color.Z, v.Color.W)).ToArray();
+                    mesh.subMeshCount = saved.Indices.Length;
+                    for (int i = 0; i < saved.Indices.Length; i++)
+                    {
+                        mesh.SetTriangles(saved.Indices[i], i, false);
+                        result.Triangles += saved.Indices[i].Length / 3;
+                    }
+                    mesh.RecalculateBounds();
+
+                    var materials = new Material[saved.Materials.Length];
+                    for (int i = 0; i < materials.Length; i++)
+                    {
+                        var saum = saved.Materials[i];
+                        var material = DisplayAssets.NewSurface();
+                        result.Own(material);
+                        materials[i] = material;
+                        material.mainTexture = saum.Projected ? result.Image
+                            : saum.Texture < 0 ? Texture2D.whiteTexture
+                            : textures[saum.Texture];
+                        if (!saum.Projected && saum.Texture >= 0)
+                            textures[saum.Texture].wrapMode = (TextureWrapMode)saum.Wrap;
+                        material.SetColor("_Color", new Color(saum.Color.X, saum.Color.Y, saum.Color.Z, saum.Color.W));
+                        material.mainTextureScale = new Vector2(saum.Tiling.X, saum.Tiling.Y);
+                        material.mainTextureOffset = new Vector2(saum.Tiling.Z, saum.Tiling.W);
+                        material.SetFloat("_Projected", saum.Projected ? 1f : 0f);
+                        material.SetVector("_PhotoOffset", new Vector4(saum.Offset.X, saum.Offset.Y, saum.Offset.Z, 0));
+                    }
+                    result.Parts.Add(new Photo.Part(mesh, materials, ghost,
+                        new MaterialPropertyBlock(), Array.Empty<MaterialPropertyBlock>(), -1, new Vector4(1, 1, 0, 0),
+                        saved.BodyId, null));
+                    yield return null;
+                }
+                int clear = data.Parts.Sum(part => part.Materials.Count(material => material.Color.W < 0.2f));
+                MelonLogger.Msg($"[Viewfinder] Saved scene: {result.Parts.Count} surfaces, " +
+                                $"{result.Bodies.Count} props, {result.Triangles} triangles, {clear} low-alpha materials.");
+                completed(result);
+                result = null;
+            }
+            finally
+            {
+                cancel.Cancel();
+                work.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
+                result?.Release();
+            }
+        }
+    }
+}
