@@ -122,7 +122,7 @@ internal sealed class PhotoCard : IDisposable
         if (hand == null)
             return false;
 
-        List<Hand> hostHands = host._hands;
+        Il2CppSystem.Collections.Generic.List<Hand> hostHands = host._hands;
         if (hostHands is not null)
             for (int i = 0; i < hostHands.Count; i++)
                 if (hostHands[i] == hand)

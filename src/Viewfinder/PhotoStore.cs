@@ -43,6 +43,76 @@ internal static class PhotoStore
 
     public static void Delete(Entry entry) => File.Delete(entry.Path);
 
+    public static IEnumerator Save(Photo photo, string name, Action<Entry> completed)
+    {
+        var data = new PhotoData
+        {
+            Name = name,
+            Tilt = new System.Numerics.Quaternion(photo.Tilt.x, photo.Tilt.y, photo.Tilt.z, photo.Tilt.w),
+            Anchor = photo.Anchor,
+            Image = TextureCopy.ToPng(photo.Image),
+        };
+        foreach (var body in photo.Bodies)
+            data.Bodies.Add(body.Key, new PhotoData.Body(body.Value.Center.ToNumerics(), body.Value.Mass, body.Value.Drag, body.Value.AngularDrag));
+        var textures = new Dictionary<Texture, int>();
+        foreach (var part in photo.Parts)
+        {
+            var mesh = part.Mesh;
+            var positions = mesh.vertices.ToArray();
+            var normals = mesh.normals.ToArray();
+            var uv = mesh.uv.ToArray();
+            var uv2 = mesh.uv2.ToArray();
+            var colors = mesh.colors.ToArray();
+            var vertices = new Vertex[positions.Length];
+            for (int i = 0; i < vertices.Length; i++)
+                vertices[i] = new Vertex(positions[i].ToNumerics(), normals[i].ToNumerics(), new(uv[i].x, uv[i].y),
+                    new(colors[i].r, colors[i].g, colors[i].b, colors[i].a), new(uv2[i].x, uv2[i].y));
+            var indices = new int[mesh.subMeshCount][];
+            for (int i = 0; i < indices.Length; i++) indices[i] = mesh.GetTriangles(i).ToArray();
+            var surfaces = part.Materials.Select(material => Surface(material, data, textures)).ToArray();
+            data.Parts.Add(new PhotoData.Part(vertices, indices, surfaces, part.BodyId));
+            yield return null;
+        }
+
+        Directory.CreateDirectory(DirectoryPath);
+        var path = Path.Combine(DirectoryPath, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.vfphoto");
+        using (var cancel = new CancellationTokenSource())
+        {
+            var work = Task.Run(() => PhotoArchive.Write(path, data, cancel.Token));
+            try
+            {
+                while (!work.IsCompleted) yield return null;
+                work.GetAwaiter().GetResult();
+            }
+            finally
+            {
+                cancel.Cancel();
+                work.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
+            }
+        }
+        completed(new Entry(path, name));
+    }
+
+    // Each texture is stored once; projected surfaces take the photo itself.
+    private static PhotoData.Surface Surface(Material material, PhotoData data, Dictionary<Texture, int> textures)
+    {
+        bool projected = material.HasProperty("_Projected") && material.GetFloat("_Projected") > 0.5f;
+        var texture = material.mainTexture;
+        int index = -1;
+        if (!projected && texture != null && !textures.TryGetValue(texture, out index))
+        {
+            index = data.Textures.Count;
+            data.Textures.Add(TextureCopy.ToPng(texture));
+            textures.Add(texture, index);
+        }
+        var color = material.HasProperty("_Color") ? material.GetColor("_Color")
+            : material.HasProperty("_BaseColor") ? material.GetColor("_BaseColor") : Color.white;
+        Vector2 scale = material.mainTextureScale, offset = material.mainTextureOffset;
+        var photoOffset = material.GetVector("_PhotoOffset");
+        return new PhotoData.Surface(index, new(color.r, color.g, color.b, color.a), new(scale.x, scale.y, offset.x, offset.y),
+            projected, new(photoOffset.x, photoOffset.y, photoOffset.z), texture != null ? (int)texture.wrapMode : 0);
+    }
+
     /// <summary>
     /// Reads the file and removes duplicate ground triangles on a background thread, then
     /// recreates Unity textures, meshes, bodies and surface materials on Unity.
