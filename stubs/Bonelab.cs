@@ -19,6 +19,8 @@ public sealed class PullCordReceiver : MonoBehaviour { }
 public static class Game
 {
     private static bool levelLoaded;
+    private static double frameStart;
+    private static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
 
     // A fresh game: no mods, no scene, BoneMenu's root made.
     public static void Start()
@@ -35,9 +37,11 @@ public static class Game
 
     public static GameObject[] Roots() => Object.All<GameObject>().Where(o => o.transform.parent is null).ToArray();
 
-    // One frame, as the game runs it.
+    // One frame, as the game runs it: at most 90 a second, so that work on other threads has its time.
     public static void Frame()
     {
+        Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, frameStart + 1.0 / 90 - clock.Elapsed.TotalSeconds)));
+        frameStart = clock.Elapsed.TotalSeconds;
         Time.unscaledTime += 1f / 90;
         foreach (var mod in Melons.Loaded.ToArray())
         {
@@ -68,10 +72,18 @@ public static class Game
             case "b-button": Player.RightController.bButtonDown = true; break;
             case "grab": Player.RightHand.AttachObject(Roots().FirstOrDefault(o => o.name == argument) ?? throw new ArgumentException($"There is no object named {argument}.")); break;
             case "release": Player.RightHand.DetachObject(); break;
+            case "turn": Turn(float.Parse(argument, CultureInfo.InvariantCulture)); break;
             case "frames": for (int frame = 1; frame < int.Parse(argument); frame++) Frame(); break;
             default: throw new ArgumentException($"{step} is not a step.");
         }
         Frame();
+    }
+
+    // The right hand turns about its own vertical axis, and what it holds turns in place with it.
+    private static void Turn(float degrees)
+    {
+        foreach (var part in new[] { Player.RightController.transform, Player.GetObjectInHand(Player.RightHand)?.transform.root })
+            if (part != null) part.rotation = Quaternion.AngleAxis(degrees, part.up) * part.rotation;
     }
 
     private static KeyControl Key(string name)
@@ -113,7 +125,7 @@ public static class Game
     private static void BuildLevel()
     {
         var ground = Material(new Color(0.55f, 0.5f, 0.42f));
-        Box("Floor", new Vector3(0, -0.25f, 4), Quaternion.identity, new Vector3(12, 0.5f, 10), ground);
+        Box("Floor", new Vector3(0, -0.25f, 4.5f), Quaternion.identity, new Vector3(12, 0.5f, 11), ground);
         Box("Crate", new Vector3(-1.5f, 0.5f, 4), Quaternion.Euler(0, 20, 0), Vector3.one, Material(new Color(0.6f, 0.4f, 0.2f)));
         var prop = Box("Prop", new Vector3(0.4f, 0.15f, 2.8f), Quaternion.identity, Vector3.one * 0.3f, Material(new Color(0.2f, 0.5f, 0.8f)));
         var body = prop.AddComponent<Rigidbody>();
@@ -124,10 +136,11 @@ public static class Game
         ramp.transform.SetPositionAndRotation(new Vector3(2.2f, 0.35f, 3.8f), Quaternion.Euler(-20, 0, 0));
         ramp.AddComponent<BoxCollider>().size = new Vector3(1.2f, 0.1f, 2);
 
+        // The terrain's first metre is flat under the floor's end, as ground often overlaps there.
         var heights = new float[17, 17];
         for (int row = 0; row < 17; row++)
             for (int column = 0; column < 17; column++)
-                heights[row, column] = 0.6f + 0.5f * Mathf.Sin(column * 0.7f) * Mathf.Cos(row * 0.5f) + row * 0.05f;
+                heights[row, column] = row < 3 ? 0 : 0.6f + 0.5f * Mathf.Sin(column * 0.7f) * Mathf.Cos(row * 0.5f) + row * 0.05f;
         var holes = new bool[16, 16];
         holes[3, 8] = holes[3, 9] = true;
         var data = new TerrainData { heights = heights, holes = holes, size = new Vector3(12, 2, 8) };
