@@ -116,13 +116,10 @@ namespace BoneLib.BoneMenu
         public void RemovePage(Page page) => elements.RemoveAll(element => element is PageLinkElement link && link.LinkedPage == page);
         public void RemoveAll() => elements.Clear();
 
-        // The element at a path of names below this page, e.g. "Viewfinder/Settings/Capture depth".
-        public Element Find(string path)
-        {
-            var names = path.Split('/', 2);
-            var element = elements.FirstOrDefault(e => e.ElementName == names[0]);
-            return names.Length == 1 ? element : (element as PageLinkElement)?.LinkedPage.Find(names[1]);
-        }
+        // The element at a path of names below this page, e.g. "Viewfinder/Settings/Capture depth"; a name may hold a "/".
+        public Element Find(string path) => elements.FirstOrDefault(e => e.ElementName == path) ?? elements.OfType<PageLinkElement>()
+            .Where(link => path.StartsWith(link.ElementName + "/", StringComparison.Ordinal))
+            .Select(link => link.LinkedPage.Find(path[(link.ElementName.Length + 1)..])).FirstOrDefault(found => found != null);
     }
 
     public static class Menu

@@ -32,10 +32,9 @@ internal static class PhotoStore
         foreach (var path in Directory
             .EnumerateFiles(DirectoryPath, "*.vfphoto")
             .OrderByDescending(File.GetLastWriteTimeUtc)
-            .Skip(offset)
-            .Take(count))
+            .TakeWhile(_ => entries.Count < count))
         {
-            try { entries.Add(new Entry(path, PhotoArchive.ReadName(path))); }
+            try { var name = PhotoArchive.ReadName(path); if (offset-- <= 0) entries.Add(new Entry(path, name)); }
             catch (Exception ex) { MelonLogger.Warning("[Viewfinder] Saved photo skipped: " + ex.Message); }
         }
         return entries;

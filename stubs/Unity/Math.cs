@@ -10,12 +10,6 @@ public struct Vector2
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => default;
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => a * d;
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -76,11 +70,8 @@ public struct Quaternion
     public static Quaternion operator *(Quaternion a, Quaternion b) => Q(a.N * b.N);
     public static Vector3 operator *(Quaternion q, Vector3 v) => Vector3.V(N3.Transform(v.N, q.N));
     public static Quaternion Euler(float x, float y, float z) => Q(NQ.CreateFromYawPitchRoll(y * Mathf.Deg2Rad, x * Mathf.Deg2Rad, z * Mathf.Deg2Rad));
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
     public static Quaternion AngleAxis(float degrees, Vector3 axis) => Q(NQ.CreateFromAxisAngle(N3.Normalize(axis.N), degrees * Mathf.Deg2Rad));
     public static Quaternion Inverse(Quaternion q) => Q(NQ.Inverse(q.N));
-    public Quaternion normalized => Q(NQ.Normalize(N));
-    public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
     public Vector3 eulerAngles
     {
         get
@@ -96,7 +87,6 @@ public struct Quaternion
         }
     }
     static float D(double r) { float d = (float)(r * 180 / Math.PI % 360); if (d < 0) d += 360; return d >= 360 ? 0 : d; }
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
         if (forward.sqrMagnitude < 1e-12f) return identity;
@@ -127,11 +117,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => M(b.N * a.N);
     public Vector3 MultiplyPoint3x4(Vector3 p) => Vector3.V(N3.Transform(p.N, N));
     public Vector3 MultiplyVector(Vector3 v) => Vector3.V(N3.TransformNormal(v.N, N));
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        var r = System.Numerics.Vector4.Transform(p.N, N);
-        return new(r.X / r.W, r.Y / r.W, r.Z / r.W);
-    }
     public bool Equals(Matrix4x4 o) => N.Equals(o.N);
     public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
     public override int GetHashCode() => N.GetHashCode();
@@ -170,13 +155,10 @@ public struct Color
     public static Color green => new(0, 1, 0);
     public static Color blue => new(0, 0, 1);
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
     public static Color cyan => new(0, 1, 1);
     public static Color magenta => new(1, 0, 1);
     public static Color yellow => new(1, 0.92156863f, 0.015686275f);
     public static Color gray => new(0.5f, 0.5f, 0.5f);
-    public static Color clear => new(0, 0, 0, 0);
-    public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
 
 public struct Color32
@@ -190,27 +172,20 @@ public struct Color32
 
 public static class Mathf
 {
-    public const float PI = MathF.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity;
+    public const float Deg2Rad = MathF.PI / 180f;
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0, 1);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2 * t * t * t + 3 * t * t; return to * t + from * (1 - t); }
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static float Floor(float f) => MathF.Floor(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
 }
