@@ -7,7 +7,7 @@ using MelonLoader;
 using UnityEngine;
 
 var steps = args.Length > 0 ? args
-    : new[] { "level", "menu:Viewfinder/Toggle photo mode", "right-trigger", "frames:20", "right-trigger", "frames:5" };
+    : new[] { "level", "menu:Viewfinder/Toggle photo mode", "right-trigger", "frames:40", "right-trigger", "frames:10" };
 Game.Start();
 Melons.Load(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Viewfinder.dll")));
 Game.Frame();
