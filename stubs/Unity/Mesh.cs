@@ -188,13 +188,12 @@ namespace UnityEngine
         public GraphicsBuffer GetIndexBuffer() =>
             new(IndexBytes(), parts.Sum(part => part.Length), indexFormat == IndexFormat.UInt16 ? 2 : 4);
 
-        internal override Object Copy()
+        // A new object with an instance ID of its own; the arrays are never changed in place, so they are shared.
+        internal override Object Copy() => new Mesh
         {
-            var copy = (Mesh)MemberwiseClone();
-            lock (Live) Live.Add(copy);
-            copy.parts = parts.ToList();
-            return copy;
-        }
+            name = name, positions = positions, normalArray = normalArray, colorArray = colorArray, uvArray = uvArray, uv2Array = uv2Array,
+            parts = parts.ToList(), indexFormat = indexFormat, isReadable = isReadable, bounds = bounds,
+        };
 
         public struct MeshData
         {
