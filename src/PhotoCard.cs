@@ -136,6 +136,11 @@ internal sealed class PhotoCard : IDisposable
     {
         if (host != null && host.IsAttached)
             host.ForceDetach(true);
+        if (Held)
+        {
+            visual.SetParent(null, true);
+            body.interpolation = RigidbodyInterpolation.None;
+        }
         Held = false;
     }
 
