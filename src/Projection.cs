@@ -127,8 +127,8 @@ internal sealed class Projection : IDisposable
             mesh.RecalculateTangents();
             renderers[index].GetComponent<MeshFilter>().sharedMesh = mesh;
         }
-        foreach (var property in props)
-            property.Value.transform.localPosition = Point(photo.Bodies[property.Key].Center, full);
+        foreach (var prop in props)
+            prop.Value.transform.localPosition = Point(photo.Bodies[prop.Key].Center, full);
         Root.transform.SetPositionAndRotation(eye, image.rotation);
         Root.transform.localScale = Vector3.one * scale;
     }
@@ -139,10 +139,10 @@ internal sealed class Projection : IDisposable
         Root.name = "Viewfinder.Placed";
         Root.SetActive(false);
         var bodies = new List<Rigidbody>();
-        foreach (var property in props)
+        foreach (var prop in props)
         {
-            var body = property.Value;
-            var photoBody = photo.Bodies[property.Key];
+            var body = prop.Value;
+            var photoBody = photo.Bodies[prop.Key];
             var rigidbody = body.AddComponent<Rigidbody>();
             rigidbody.isKinematic = true;
             rigidbody.useGravity = false;

@@ -142,8 +142,8 @@ internal sealed class CaptureJob : IDisposable
         Status = "Capturing terrain...";
         while (terrain.MoveNext()) yield return null;
 
-        var dynamicSurfaces = new HashSet<int>();
-        var dynamicMeshes = new HashSet<int>();
+        var capturedRenderers = new HashSet<int>();
+        var capturedMeshes = new HashSet<int>();
         var shared = new Dictionary<(int, Matrix4x4), Vertex[]>();
         long sharedBytes = 0;
         var recorded = 0;
@@ -209,11 +209,11 @@ internal sealed class CaptureJob : IDisposable
             for (var part = 0; part < read.Indices.Length; part++)
             {
                 indices[part] = [];
-                var source2 = read.Indices[part];
-                for (var i = 0; i < source2.Length && recorded < 2_000_000 && photo.Triangles < TriangleLimit - 4096; i += 3)
+                var triangles = read.Indices[part];
+                for (var i = 0; i < triangles.Length && recorded < 2_000_000 && photo.Triangles < TriangleLimit - 4096; i += 3)
                 {
-                    photo.Triangles += camera.Clip(read.Vertices[source2[i]], read.Vertices[source2[i + 1]],
-                        read.Vertices[source2[i + 2]], clipped, indices[part], TriangleLimit - 4096 - photo.Triangles);
+                    photo.Triangles += camera.Clip(read.Vertices[triangles[i]], read.Vertices[triangles[i + 1]],
+                        read.Vertices[triangles[i + 2]], clipped, indices[part], TriangleLimit - 4096 - photo.Triangles);
                     if (++recorded % 2048 == 0)
                     {
                         Status = $"Capturing {index + 1}/{Math.Min(sources.Count, 192)}...";
@@ -224,15 +224,15 @@ internal sealed class CaptureJob : IDisposable
             if (clipped.Count > 0 && source.Renderer != null)
             {
                 AddPart(clipped, indices, materials, ghost, source.Renderer);
-                dynamicSurfaces.Add(source.Renderer.GetInstanceID());
+                capturedRenderers.Add(source.Renderer.GetInstanceID());
                 var filter = source.Renderer.GetComponent<MeshFilter>();
-                if (filter?.sharedMesh != null) dynamicMeshes.Add(filter.sharedMesh.GetInstanceID());
+                if (filter?.sharedMesh != null) capturedMeshes.Add(filter.sharedMesh.GetInstanceID());
             }
             yield return null;
         }
 
         Status = "Checking ground...";
-        var fallback = ground.Fallback(dynamicSurfaces, dynamicMeshes);
+        var fallback = ground.Fallback(capturedRenderers, capturedMeshes);
         while (fallback.MoveNext()) yield return null;
         MelonLogger.Msg($"[Viewfinder] Ground: {ground.Terrains} terrains, {ground.Patches} collision patches.");
         if (sources.Count > 192 || photo.Triangles >= TriangleLimit || recorded >= 2_000_000) photo.Limited = true;

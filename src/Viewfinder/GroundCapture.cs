@@ -167,28 +167,28 @@ internal sealed class GroundCapture
                 var ray = local.normalized;
                 if (!Physics.Raycast(origin, toWorld.MultiplyVector(ray), out var hit,
                     depth / ray.z, ~(1 << 5), QueryTriggerInteraction.Ignore)) continue;
-                var body = hit.collider;
-                if (body == null || hit.normal.y < 0.2f ||
-                    body.transform.root.name.StartsWith("Viewfinder.", StringComparison.Ordinal)) continue;
+                var collider = hit.collider;
+                if (collider == null || hit.normal.y < 0.2f ||
+                    collider.transform.root.name.StartsWith("Viewfinder.", StringComparison.Ordinal)) continue;
 
                 // Terrains already shipped as grids are not duplicated here.
-                if (Terrains > 0 && body.GetComponent<TerrainCollider>() != null) continue;
+                if (Terrains > 0 && collider.GetComponent<TerrainCollider>() != null) continue;
 
                 // An interactable hangs its live collider under a moving or
                 // tumbling body; fitting a patch to that geometry bakes a brief
                 // world-space fragment that drifts away under the interactable.
-                var owner = body.attachedRigidbody;
+                var owner = collider.attachedRigidbody;
                 if (owner != null && !owner.isKinematic) continue;
 
-                var renderer = body.GetComponent<Renderer>();
+                var renderer = collider.GetComponent<Renderer>();
                 if (renderer != null && capturedRenderers.Contains(renderer.GetInstanceID())) continue;
 
                 // Skip colliders whose shared mesh was already captured.
-                var mc = body.GetComponent<MeshCollider>();
+                var mc = collider.GetComponent<MeshCollider>();
                 var sharedMesh = mc != null ? mc.sharedMesh : null;
                 if (sharedMesh != null && capturedMeshes.Contains(sharedMesh.GetInstanceID())) continue;
 
-                int id = body.GetInstanceID();
+                int id = collider.GetInstanceID();
                 int index = row * (GridWidth + 1) + column;
                 ground.samples[index] = Vertex(hit.point + hit.normal * 0.001f, hit.normal);
                 ground.colliders[index] = id;

@@ -169,20 +169,20 @@ internal static class PhotoStore
                     var materials = new Material[saved.Materials.Length];
                     for (int i = 0; i < materials.Length; i++)
                     {
-                        var saum = saved.Materials[i];
+                        var surface = saved.Materials[i];
                         var material = DisplayAssets.NewSurface();
                         result.Own(material);
                         materials[i] = material;
-                        material.mainTexture = saum.Projected ? result.Image
-                            : saum.Texture < 0 ? Texture2D.whiteTexture
-                            : textures[saum.Texture];
-                        if (!saum.Projected && saum.Texture >= 0)
-                            textures[saum.Texture].wrapMode = (TextureWrapMode)saum.Wrap;
-                        material.SetColor("_Color", new Color(saum.Color.X, saum.Color.Y, saum.Color.Z, saum.Color.W));
-                        material.mainTextureScale = new Vector2(saum.Tiling.X, saum.Tiling.Y);
-                        material.mainTextureOffset = new Vector2(saum.Tiling.Z, saum.Tiling.W);
-                        material.SetFloat("_Projected", saum.Projected ? 1f : 0f);
-                        material.SetVector("_PhotoOffset", new Vector4(saum.Offset.X, saum.Offset.Y, saum.Offset.Z, 0));
+                        material.mainTexture = surface.Projected ? result.Image
+                            : surface.Texture < 0 ? Texture2D.whiteTexture
+                            : textures[surface.Texture];
+                        if (!surface.Projected && surface.Texture >= 0)
+                            textures[surface.Texture].wrapMode = (TextureWrapMode)surface.Wrap;
+                        material.SetColor("_Color", new Color(surface.Color.X, surface.Color.Y, surface.Color.Z, surface.Color.W));
+                        material.mainTextureScale = new Vector2(surface.Tiling.X, surface.Tiling.Y);
+                        material.mainTextureOffset = new Vector2(surface.Tiling.Z, surface.Tiling.W);
+                        material.SetFloat("_Projected", surface.Projected ? 1f : 0f);
+                        material.SetVector("_PhotoOffset", new Vector4(surface.Offset.X, surface.Offset.Y, surface.Offset.Z, 0));
                     }
                     result.Parts.Add(new Photo.Part(mesh, materials, ghost,
                         new MaterialPropertyBlock(), Array.Empty<MaterialPropertyBlock>(), -1, new Vector4(1, 1, 0, 0),
