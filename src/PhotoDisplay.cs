@@ -98,7 +98,7 @@ internal sealed class PhotoDisplay : IDisposable
             // frame. At this distance 1 px = 1 mm.
             const float distance = 650f;
             float viewHeight = Mathf.Tan(30f * Mathf.Deg2Rad) * distance * 2f;
-            float viewWidth = viewHeight * 4f / 3f;
+            float viewWidth = viewHeight * CaptureJob.Aspect;
             frame = Canvas("Viewfinder.Frame", new Vector2(viewWidth, viewHeight), 110);
             frame.transform.localScale = Vector3.one * 0.001f;
             guides = Node(frame.transform, "Guides");

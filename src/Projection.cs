@@ -82,7 +82,7 @@ internal sealed class Projection : IDisposable
         Vector3 local = Quaternion.Inverse(image.rotation) * (image.position - eye);
         float cardWidth = image.TransformVector(Vector3.right).magnitude;
         float cardHeight = image.TransformVector(Vector3.up).magnitude;
-        var full = PhotoAlignment.Create(new System.Numerics.Vector3(local.x, local.y, local.z), cardWidth, cardHeight, 60f, 4f / 3f);
+        var full = PhotoAlignment.Create(new System.Numerics.Vector3(local.x, local.y, local.z), cardWidth, cardHeight, CaptureJob.FieldOfView, CaptureJob.Aspect);
         System.Numerics.Matrix4x4.Invert(full, out var inverse);
         var normal = System.Numerics.Matrix4x4.Transpose(inverse);
         bool mirrored = full.GetDeterminant() < 0f;
@@ -274,8 +274,7 @@ internal static class PropGrip
         grip.maxBreakForce = float.PositiveInfinity;
         grip.isThrowable = true;
         grip.gripOptions = (InteractionOptions)9;
-        var source = UnityEngine.Object.FindObjectsOfType<Grip>();
-        foreach (var candidate in source)
+        foreach (var candidate in UnityEngine.Object.FindObjectsOfType<Grip>())
             if (candidate.handPose != null) { grip.handPose = candidate.handPose; grip.handleAmplifyCurve = candidate.handleAmplifyCurve;
                 if (candidate.TryCast<GenericGrip>() != null) break; }
         if (grip.handPose == null)

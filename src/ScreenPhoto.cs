@@ -31,8 +31,8 @@ internal sealed class ScreenPhoto : IDisposable
             Camera.allowDynamicResolution = false;
             Camera.allowMSAA = false;
             Camera.allowHDR = false;
-            Camera.fieldOfView = 60f;
-            Camera.aspect = 4f / 3f;
+            Camera.fieldOfView = CaptureJob.FieldOfView;
+            Camera.aspect = CaptureJob.Aspect;
             Camera.rect = new Rect(0, 0, 1, 1);
             Camera.nearClipPlane = 0.05f;
             Camera.farClipPlane = source != null ? Mathf.Max(100f, source.farClipPlane) : 1000f;

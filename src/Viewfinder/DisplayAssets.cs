@@ -29,8 +29,7 @@ internal static class DisplayAssets
             shader.hideFlags = HideFlags.DontUnloadUnusedAsset;
         }
 
-        Material material = new(shader) { name = "Viewfinder.PhotoDisplay" };
-        return material;
+        return new Material(shader) { name = "Viewfinder.PhotoDisplay" };
     }
 
     public static Material NewSurface()

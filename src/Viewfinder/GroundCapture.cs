@@ -21,9 +21,9 @@ internal sealed class GroundCapture
     readonly Action<List<Vertex>, List<int>[], Material> add;
     readonly Material material;
     const int Limit = 100_000;
-    const float FovDegrees = 60f;
+    const float FovDegrees = CaptureJob.FieldOfView;
     const float FovRadians = 1.0471976f;
-    const float AspectRatio = 4f / 3f;
+    const float AspectRatio = CaptureJob.Aspect;
     const int GridWidth = 48, GridHeight = 36;
 
     public int Terrains { get; private set; }

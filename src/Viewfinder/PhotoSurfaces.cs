@@ -6,11 +6,9 @@ namespace Viewfinder;
 // that was captured too, or under an earlier patch; both copies would z-fight.
 internal static class PhotoSurfaces
 {
-    private const float FieldOfView = 60f, Aspect = 4f / 3f;
-
     public static int RemoveDuplicates(PhotoData data)
     {
-        var coverage = new SurfaceCoverage(FieldOfView, Aspect);
+        var coverage = new SurfaceCoverage(CaptureJob.FieldOfView, CaptureJob.Aspect);
         foreach (var part in data.Parts)
             if (part.BodyId == 0 && !IsGround(part)) Add(coverage, part.Vertices, part.Indices);
 
